@@ -44,6 +44,8 @@ namespace BrivoNex
         private System.Timers.Timer aTimer;
         private bool stopping = false;
         private bool oldPipeReady = false;
+        //Message mode is Windows only; elsewhere (Mono on Unix) the tools pipe reads bytes
+        private static readonly PipeTransmissionMode srvMode = Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
         public bool isWorking = false;
 
         private void SessionSwitchEventHandler(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
@@ -97,7 +99,6 @@ namespace BrivoNex
                         catch (Exception exc)
                         {
                         }
-                        stopping = false;
                     }
                 }
                 if (rsn.Contains("CONSOLECONNECT") || rsn.Contains("SESSIONUNLOCK"))
@@ -450,7 +451,7 @@ namespace BrivoNex
                         | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions,
                         AccessControlType.Allow
                         ));
-                    server = new NamedPipeServerStream("SOLVEMEX_L1_SDK_TOOLS", PipeDirection.InOut, 3, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    server = new NamedPipeServerStream("SOLVEMEX_L1_SDK_TOOLS", PipeDirection.InOut, 3, srvMode, PipeOptions.Asynchronous);
                     while (true)
                     {
                         try
@@ -465,7 +466,7 @@ namespace BrivoNex
 
                             while (server.IsConnected)
                             {
-                                if (server.IsMessageComplete && PipeRead.Length > 0)
+                                if ((srvMode == PipeTransmissionMode.Byte || server.IsMessageComplete) && PipeRead.Length > 0)
                                 {
                                     ProcessMessage(PipeRead);
                                 }
@@ -492,7 +493,7 @@ namespace BrivoNex
                                     | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions,
                                     AccessControlType.Allow
                                     ));
-                                server = new NamedPipeServerStream("SOLVEMEX_L1_SDK_TOOLS", PipeDirection.InOut, 3, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                                server = new NamedPipeServerStream("SOLVEMEX_L1_SDK_TOOLS", PipeDirection.InOut, 3, srvMode, PipeOptions.Asynchronous);
                             }
                             catch (Exception exc)
                             {
@@ -520,7 +521,12 @@ namespace BrivoNex
                             int len = 0;
                             try
                             {
-                                len = server.ReadByte() * 256;
+                                int ch = server.ReadByte();
+                                if (ch == -1)
+                                {
+                                    server.Disconnect(); //Client gone: Mono's server pipe doesn't see it by itself
+                                }
+                                len = ch * 256;
                                 len += server.ReadByte();
                                 if (len > 0)
                                 {
