@@ -403,6 +403,7 @@ namespace BrivoNex
                     int ch = ioStream.ReadByte();
                     if (ch == -1)
                     {
+                        ioStream.Close(); //Peer gone: Mono's client pipe doesn't see it by itself
                         return "";
                     }
                     len = ch * 256;

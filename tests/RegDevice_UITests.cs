@@ -174,6 +174,9 @@ namespace BrivoNex.Tests
             StartService("--registered", "1");
             WaitFor(() => Raised("SERVICE True"), 21);
             WaitFor(() => library.isDeviceRegistered());
+            service.Dispose();
+            WaitFor(() => !library.isConnected2Service());
+            WaitFor(() => Raised("SERVICE False"), 21);
         }
 
         [Fact]
@@ -219,7 +222,7 @@ namespace BrivoNex.Tests
         {
             StartService();
             StartLibrary();
-            for (int cycle = 1; cycle <= 3; cycle++)
+            for (int cycle = 1; cycle <= 10; cycle++)
             {
                 service.Command("tools MSG:cycle " + cycle);
                 WaitFor(() => Raised("MSG cycle " + cycle) && Logged("service> STATUS:") == cycle);
