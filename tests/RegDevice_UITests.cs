@@ -139,7 +139,7 @@ namespace BrivoNex.Tests
             WaitFor(() => Raised("GET_IPIN ") && Raised("BALOON registered") && Raised("BALOON hello"));
             service.Command("service KIll APP::");
             WaitFor(() => Logged("service: closed") == 1);
-            Assert.False(library.isConnected2Service());
+            WaitFor(() => !library.isConnected2Service());
         }
 
         [Fact]
