@@ -21,6 +21,7 @@ namespace BrivoNex
 
         private static string PipeWrite = "";
         private string PipeRead = "";
+        private object PipeReadLock = new object(); //PipeRead is added to by the read thread and taken by the server thread
         private string PipeClRead = "";
 
         private Thread pipeSrv;
@@ -331,6 +332,7 @@ namespace BrivoNex
 
         public void Dispose()
         {
+            SystemEvents.SessionSwitch -= new Microsoft.Win32.SessionSwitchEventHandler(SessionSwitchEventHandler);
             aTimer.Enabled = false;
             this.stopping = true;
             Thread.Sleep(5);
@@ -534,7 +536,10 @@ namespace BrivoNex
                                     Byte[] buffer = new byte[len];
                                     server.Read(buffer, 0, len);
 
-                                    PipeRead += new UnicodeEncoding().GetString(buffer);
+                                    lock (PipeReadLock)
+                                    {
+                                        PipeRead += new UnicodeEncoding().GetString(buffer);
+                                    }
                                 }
                             }
                             catch (Exception exs)
@@ -610,7 +615,10 @@ namespace BrivoNex
         {
             try
             {
-                PipeRead = "";
+                lock (PipeReadLock)
+                {
+                    PipeRead = PipeRead.Substring(data.Length); //Keeps what was read after data was taken
+                }
                 if (this.MessageEvent != null)
                 {
                     if (data.Contains("START_CAPTURE"))
@@ -638,7 +646,7 @@ namespace BrivoNex
                     }
                     if (data.Contains("SELECT_FINGER"))
                     {
-                        String _msgmgr = data.Replace("MULTI_CAPTURE:", "");
+                        String _msgmgr = data.Replace("SELECT_FINGER", "");
                         MessageEvent.Invoke("SELECT_FINGER", _msgmgr);
                     }
                     if (data.Contains("CAPTURE_DONE:"))

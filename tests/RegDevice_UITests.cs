@@ -190,7 +190,7 @@ namespace BrivoNex.Tests
                 picture.Save(png, ImageFormat.Png);
             }
             string[] sent = { "START_CAPTURE:right thumb", "END_CAPTURE", "MULTI_CAPTURE:1,2", "STATUS:placed", "SELECT_FINGER", "CAPTURE_DONE:q=87", "MSG:lift", "ACTION:ValidateSR", "IMAGE:not base64" };
-            string[] raised = { "START_CAPTURE :right thumb", "END_CAPTURE ", "GRP_CAPTURE 1,2", "STATUS placed", "SELECT_FINGER SELECT_FINGER", "CAPTURE_DONE q=87", "MSG lift", "ValidateSR ", "IMAGE " };
+            string[] raised = { "START_CAPTURE :right thumb", "END_CAPTURE ", "GRP_CAPTURE 1,2", "STATUS placed", "SELECT_FINGER ", "CAPTURE_DONE q=87", "MSG lift", "ValidateSR ", "IMAGE " };
             foreach (string message in sent)
             {
                 service.Command("tools " + message);
