@@ -426,7 +426,7 @@ namespace BrivoNex
                     int len = outBuffer.Length;
                     if (len > UInt16.MaxValue)
                     {
-                        len = (int)UInt16.MaxValue;
+                        len = UInt16.MaxValue;
                     }
                     ioStream.WriteByte((byte)(len / 256));
                     ioStream.WriteByte((byte)(len & 255));
@@ -580,7 +580,7 @@ namespace BrivoNex
                                     int len = data.Length;
                                     if (len > UInt16.MaxValue)
                                     {
-                                        len = (int)UInt16.MaxValue;
+                                        len = UInt16.MaxValue;
                                     }
                                     server.WriteByte((byte)(len / 256));
                                     server.WriteByte((byte)(len & 255));
