@@ -129,7 +129,6 @@ namespace BrivoNex
 
         public RegDevice_UI()
         {
-            string logpath = AppDomain.CurrentDomain.BaseDirectory;
             try
             {
                 stopping = false;
@@ -233,8 +232,7 @@ namespace BrivoNex
                                 }
                                 if (PipeClRead.Contains("REG:"))
                                 {
-                                    string finval = PipeClRead.Replace("REG:", "");
-                                    BaloonEvent.Invoke(finval);
+                                    BaloonEvent.Invoke(PipeClRead.Replace("REG:", ""));
                                 }
                                 if (PipeClRead.Contains("MSG:"))
                                 {
@@ -623,8 +621,7 @@ namespace BrivoNex
                 {
                     if (data.Contains("START_CAPTURE"))
                     {
-                        String _msg = data.Replace("START_CAPTURE", "");
-                        MessageEvent.Invoke("START_CAPTURE", _msg);
+                        MessageEvent.Invoke("START_CAPTURE", data.Replace("START_CAPTURE", ""));
                     }
                     if (data.Contains("END_CAPTURE"))
                     {
@@ -632,8 +629,7 @@ namespace BrivoNex
                     }
                     if (data.Contains("MULTI_CAPTURE:"))
                     {
-                        String _msgmgr = data.Replace("MULTI_CAPTURE:", "");
-                        MessageEvent.Invoke("GRP_CAPTURE", _msgmgr);
+                        MessageEvent.Invoke("GRP_CAPTURE", data.Replace("MULTI_CAPTURE:", ""));
                     }
                     if (data.Contains("STATUS:"))
                     {
@@ -641,13 +637,11 @@ namespace BrivoNex
                     }
                     if (data.Contains("IMAGE:"))
                     {
-                        Bitmap _img = Base64ToImage(data.Replace("IMAGE:", ""));
-                        MessageEvent.Invoke("IMAGE", _img);
+                        MessageEvent.Invoke("IMAGE", Base64ToImage(data.Replace("IMAGE:", "")));
                     }
                     if (data.Contains("SELECT_FINGER"))
                     {
-                        String _msgmgr = data.Replace("SELECT_FINGER", "");
-                        MessageEvent.Invoke("SELECT_FINGER", _msgmgr);
+                        MessageEvent.Invoke("SELECT_FINGER", data.Replace("SELECT_FINGER", ""));
                     }
                     if (data.Contains("CAPTURE_DONE:"))
                     {
