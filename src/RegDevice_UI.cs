@@ -71,7 +71,7 @@ namespace BrivoNex
                                 {
                                     pipeSrvCl.Connect(10); //As Server is waiting for Client, Creating Client and connecting causes Server to suspect connection. 
                                 }
-                                catch (Exception) { };
+                                catch (Exception) { }
                                 Thread.Sleep(5);
                                 pipeSrvCl.Close();
                             }
@@ -215,7 +215,7 @@ namespace BrivoNex
                 ss = new StreamString(pipeClient);
                 if (ss.ReadString() == "Report to SOLVEMEX_L1 Service")
                 {
-                    pipeReady = true;;
+                    pipeReady = true;
                     readThrd = new Thread(() =>
                     {
                         while (true) //..............................READ THREAD
